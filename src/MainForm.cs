@@ -36,8 +36,8 @@ namespace AeroGrab
             phone = new PhoneServer(engine, AskPage);
 
             // Sizes are given in 96-DPI units and scaled, so 1080 x 820 becomes 1620 x 1230 pixels
-            // on a 150% display (DeviceDpi 144).
-            float dpi = DeviceDpi / 96f;
+            // on a 150% display (144 DPI).
+            float dpi; using (Graphics g = CreateGraphics()) dpi = g.DpiX / 96f;
             ClientSize = new Size((int)(1080 * dpi), (int)(820 * dpi));
             MinimumSize = new Size((int)(760 * dpi), (int)(600 * dpi));
             StartPosition = FormStartPosition.CenterScreen;
