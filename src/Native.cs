@@ -10,7 +10,7 @@ namespace AeroGrab {
         public static readonly int WM_SHOWME = RegisterShowMe();
         static readonly IntPtr HWND_BROADCAST = (IntPtr)0xffff;
         static ITaskbarList3 taskbar;
-        static bool noTaskbar;
+        static bool noTaskbar = Environment.OSVersion.Platform != PlatformID.Win32NT;   // Mono aborts on creating it
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int RegisterWindowMessage(string name);
         [DllImport("user32.dll")] static extern bool PostMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam);

@@ -91,6 +91,14 @@ public class ProgramTests : IClassFixture<App> {
     }
 
     [Fact]
+    public void TaskbarProgressAndAttentionLeaveTheWindowRunning() {
+        app.Send(new { cmd = "taskbar", state = "normal", value = 40 });
+        app.Send(new { cmd = "attention" });
+        app.Send(new { cmd = "checkFiles", paths = new string[0] });
+        Assert.Empty((Dictionary<string, object>)app.Next("filesChecked")["exists"]);
+    }
+
+    [Fact]
     public void PageLogLinesReachTheLogFile() {
         app.Send(new { cmd = "log", text = "hello from the page" });
         string log = Path.Combine(app.Data, "AeroGrab", "aerograb.log");
