@@ -132,8 +132,9 @@ namespace AeroGrab {
                     for (string h; !string.IsNullOrEmpty(h = r.ReadLine());)
                         if (h.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) int.TryParse(h.Substring(15).Trim(), out length);
                     if (req.Length < 2) return;
-                    string path = req[1].Split('?')[0];
-                    Dictionary<string, string> query = Form(req[1].Contains("?") ? req[1].Substring(req[1].IndexOf('?') + 1) : "");
+                    string[] target = req[1].Split(new[] { '?' }, 2);
+                    string path = target[0];
+                    Dictionary<string, string> query = Form(target.Length > 1 ? target[1] : "");
                     string want;
                     lock (sync) want = token;
                     string got;

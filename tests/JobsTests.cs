@@ -47,10 +47,12 @@ public class Media : IDisposable {
                     if (path != "/clip.mp4" && path != "/slow.mp4") { c.Response.StatusCode = 404; c.Response.Close(); return; }
                     c.Response.ContentType = "video/mp4";
                     c.Response.ContentLength64 = clip.Length;
+                    bool slow = path == "/slow.mp4";
+                    int step = slow ? 1024 : clip.Length;
                     if (c.Request.HttpMethod != "HEAD")
-                        for (int i = 0; i < clip.Length; i += path == "/slow.mp4" ? 1024 : clip.Length) {
-                            c.Response.OutputStream.Write(clip, i, Math.Min(path == "/slow.mp4" ? 1024 : clip.Length, clip.Length - i));
-                            if (path == "/slow.mp4") Thread.Sleep(100);
+                        for (int i = 0; i < clip.Length; i += step) {
+                            c.Response.OutputStream.Write(clip, i, Math.Min(step, clip.Length - i));
+                            if (slow) Thread.Sleep(100);
                         }
                     c.Response.Close();
                 } catch { }
