@@ -445,7 +445,7 @@ namespace AeroGrab
             paths = paths.Where(File.Exists).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             try { File.Delete(job.FilesList); } catch { }
 
-            if (exitCode == 0)
+            if (exitCode == 0 && paths.Count > 0)
             {
                 res["ok"] = true;
                 if (paths.Count > 0)

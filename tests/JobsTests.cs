@@ -8,8 +8,8 @@ using System.Threading;
 using AeroGrab;
 using Xunit;
 
-// A short clip made with ffmpeg, served on 127.0.0.1 (/slow.mp4 trickles it out), and the
-// program's data folder in a temp place.
+// A short clip made with ffmpeg, served on 127.0.0.1 (/slow.mp4 trickles it out; /empty.xml is a
+// feed with no items), and the program's data folder in a temp place.
 public class Media : IDisposable {
     public readonly string Root = Path.Combine(Path.GetTempPath(), "aerograb-test-" + Guid.NewGuid().ToString("N"));
     public readonly string Base;
@@ -44,6 +44,13 @@ public class Media : IDisposable {
             ThreadPool.QueueUserWorkItem(_ => {
                 try {
                     string path = c.Request.Url.AbsolutePath;
+                    if (path == "/empty.xml") {
+                        byte[] feed = System.Text.Encoding.UTF8.GetBytes("<rss version=\"2.0\"><channel><title>Empty</title></channel></rss>");
+                        c.Response.ContentType = "application/rss+xml";
+                        c.Response.OutputStream.Write(feed, 0, feed.Length);
+                        c.Response.Close();
+                        return;
+                    }
                     if (path != "/clip.mp4" && path != "/slow.mp4") { c.Response.StatusCode = 404; c.Response.Close(); return; }
                     c.Response.ContentType = "video/mp4";
                     c.Response.ContentLength64 = clip.Length;
@@ -121,11 +128,15 @@ public class JobsTests : IClassFixture<Media> {
     }
 
     [Fact]
-    public void AFailingLinkEndsWithTheToolsErrorAndLog() {
+    public void AFailingLinkOrOneThatSavesNothingEndsNotOk() {
         Dictionary<string, object> done = Download("f1", media.Base + "missing.mp4");
         Assert.False((bool)done["ok"]);
         Assert.Contains("404", (string)done["error"]);
         Assert.Contains("ERROR:", (string)done["log"]);
+
+        done = Download("f2", media.Base + "empty.xml");
+        Assert.False((bool)done["ok"]);
+        Assert.Equal("Finished, but no file was produced.", done["error"]);
     }
 
     [Fact]
