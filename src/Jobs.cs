@@ -448,16 +448,13 @@ namespace AeroGrab
             if (exitCode == 0 && paths.Count > 0)
             {
                 res["ok"] = true;
-                if (paths.Count > 0)
-                {
-                    // The last path reported is treated as the main result; size and probe details
-                    // describe only this file.
-                    string f = paths[paths.Count - 1];
-                    res["file"] = f;
-                    res["files"] = paths;
-                    try { res["size"] = new FileInfo(f).Length; } catch { }
-                    res["verify"] = Verify(f);
-                }
+                // The last path reported is treated as the main result; size and probe details
+                // describe only this file.
+                string f = paths[paths.Count - 1];
+                res["file"] = f;
+                res["files"] = paths;
+                try { res["size"] = new FileInfo(f).Length; } catch { }
+                res["verify"] = Verify(f);
                 // Temp data is removed only on success. A failed job keeps it until Discard, so
                 // the interface can choose whether to throw it away.
                 Files.DeleteDirQuietly(job.TempDir);
