@@ -222,12 +222,12 @@ namespace AeroGrab
                 if (running.ContainsKey(job.Id)) return;
                 running[job.Id] = job;
             }
-            List<string> jsArgs = Json.StrList(m, "args");
+            List<string> extra = Json.StrList(m, "args");
             List<string> cookies = CookieArgs(m).ToList();
-            Task.Run(() => Run(job, jsArgs, cookies));
+            Task.Run(() => Run(job, extra, cookies));
         }
 
-        private void Run(Job job, List<string> jsArgs, List<string> cookies)
+        private void Run(Job job, List<string> extra, List<string> cookies)
         {
             try
             {
@@ -278,7 +278,7 @@ namespace AeroGrab
                 // Cookie and caller arguments come after the built-in ones, so later options of
                 // the same name can override them.
                 args.AddRange(cookies);
-                args.AddRange(jsArgs);
+                args.AddRange(extra);
                 args.Add("--");
                 args.Add(job.Url);
 
