@@ -168,7 +168,7 @@ namespace AeroGrab
             st.IsPasswordAutosaveEnabled = false;
 
             // The page is served from the ui folder under a fake host name, and the navigation
-            // filter above accepts only that host.
+            // filter below accepts only that host.
             cw.SetVirtualHostNameToFolderMapping(Host, ui, CoreWebView2HostResourceAccessKind.Allow);
             cw.WebMessageReceived += OnMessage;
             cw.NavigationStarting += (o, e) =>
